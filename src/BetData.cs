@@ -1,0 +1,4 @@
+public class BetData
+{
+    public string owner_id;
+}
