@@ -136,6 +136,7 @@ public class SnakeController : NetworkBehaviour
     [ClientRpc]
     private void RpcAddSnakePiece(NetworkIdentity netId)
     {
+        if (isServer) return; // the server already holds the piece
         // Add the snake piece to the list of snake pieces
         SnakePiece snakePiece = netId.GetComponent<SnakePiece>();
         if (snakePiece != null)
