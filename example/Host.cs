@@ -53,13 +53,13 @@ public static class Host
         return player.GetComponent<SnakeController>();
     }
 
-    // Runs frames until the snake has moved once or the game is over, then a frame of no time,
-    // in which the head meets what it has moved onto.
+    // Runs frames until the snake has moved once or the game is over (for a second at most),
+    // then a frame of no time, in which the head meets what it has moved onto.
     public static void Step(SnakeController snake, KeyCode? keyDown = null)
     {
         var head = snake.snakePieces[0].transform.position;
         Scene.RunFrame(0.1f, keyDown);
-        while (head == snake.snakePieces[0].transform.position && !NetGameManager.instance.gameOver)
+        for (int frame = 1; frame < 10 && head == snake.snakePieces[0].transform.position && !NetGameManager.instance.gameOver; frame++)
             Scene.RunFrame(0.1f);
         Scene.RunFrame(0);
     }

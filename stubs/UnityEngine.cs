@@ -30,6 +30,7 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public Vector3 normalized => this * (1 / MathF.Sqrt(x * x + y * y + z * z));
+        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public struct Quaternion
