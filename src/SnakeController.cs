@@ -42,6 +42,7 @@ public class SnakeController : NetworkBehaviour
 
     private void Start()
     {
+        if (!isLocalPlayer) return; // the on-screen buttons steer the player's own snake alone
         ButtonSet.OnUp += OnUp;
         ButtonSet.OnDown += OnDown;
         ButtonSet.OnLeft += OnLeft;

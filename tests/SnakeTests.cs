@@ -44,6 +44,10 @@ public class SnakeTests
     public void TheOnScreenButtonsTurnTheSnake()
     {
         var snake = StartMatch();
+        var other = Object.Instantiate(snake.gameObject, Vector2.zero, Quaternion.identity).GetComponent<SnakeController>();
+        other.netIdentity.isLocalPlayer = false;
+        other.startOffset = new Vector2(-10, 0);
+        other.StartGame();
         var heads = new[] { Host.buttons.Up, Host.buttons.Left, Host.buttons.Down, Host.buttons.Right }.Select(tap =>
         {
             tap();
@@ -52,6 +56,7 @@ public class SnakeTests
         });
 
         Assert.Equal(new Vector2[] { new(10, 11), new(9, 11), new(9, 10), new(10, 10) }, heads);
+        Assert.Equal(new Vector2(14, 0), Cells(other)[0]);
     }
 
     [Fact]
