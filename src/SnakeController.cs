@@ -223,6 +223,7 @@ public class SnakeController : NetworkBehaviour
     [ClientRpc]
     private void RpcOnScore()
     {
+        if (isServer) return; // the server has played the crunch in Move
         OnScore();
     }
 
