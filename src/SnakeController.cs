@@ -6,14 +6,14 @@ public class SnakeController : NetworkBehaviour
 {
     public Vector2 startOffset = new Vector3(-10, -10);
     public float movingInterval = 0.2f;
-    [SyncVarAttribute] public string userId;
+    [SyncVar] public string userId;
     [SyncVar(hook = nameof(OnScoreChange))] public int Score = 0;
-    [SyncVarAttribute]
+    [SyncVar]
     public Vector2 curDirection = Vector3.right;
     public GameObject snakePiecePrefab;
     public List<SnakePiece> snakePieces = new List<SnakePiece>();
     public List<BendData> bends = new List<BendData>();
-    [SyncVarAttribute]
+    [SyncVar]
     private List<BendData> serverBends = new List<BendData>();
 
     private float moveTimer;
@@ -26,7 +26,7 @@ public class SnakeController : NetworkBehaviour
     public float botEdge => transform.position.y - (fieldSize.y / 2);
     public float leftEdge => transform.position.x - (fieldSize.x / 2);
     public float rightEdge => transform.position.x + (fieldSize.x / 2);
-    [SyncVarAttribute]
+    [SyncVar]
     public bool isKickstarted;
 
     private List<Vector2> predictedPositions = new List<Vector2>();
