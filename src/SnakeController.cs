@@ -308,8 +308,7 @@ public class SnakeController : NetworkBehaviour
 
             for (int i = snakePieces.Count - 1; i > 0; i--)
             {
-                var dirVal = (snakePieces[i - 1].transform.position - snakePieces[i].transform.position).normalized;
-                snakePieces[i].direction = dirVal;
+                snakePieces[i].direction = (snakePieces[i - 1].transform.position - snakePieces[i].transform.position).normalized;
                 snakePieces[i].isHead = false;
                 snakePieces[i].transform.position = snakePieces[i - 1].transform.position;
 
@@ -403,8 +402,7 @@ public class SnakeController : NetworkBehaviour
             var lastPos = (Vector2)snakePieces[snakePieces.Count - 1].transform.position;
             for (int i = snakePieces.Count - 1; i > 0; i--)
             {
-                var dirVal = (snakePieces[i - 1].transform.position - snakePieces[i].transform.position).normalized;
-                snakePieces[i].direction = dirVal;
+                snakePieces[i].direction = (snakePieces[i - 1].transform.position - snakePieces[i].transform.position).normalized;
                 snakePieces[i].isHead = false;
                 snakePieces[i].transform.position = snakePieces[i - 1].transform.position;
 
